@@ -39,7 +39,14 @@ public static class World
     FrostPrefab.AddComponent<Projectile>().m_damage.m_frost = 20f;
     FirePrefab = new GameObject("staff_fireball_projectile");
     FirePrefab.AddComponent<Projectile>().m_damage.m_fire = 30f;
-    scene.m_prefabs.AddRange(new[] { FrostPrefab, FirePrefab });
+    var bolt = new GameObject("staff_lightning_projectile");
+    var boltProjectile = bolt.AddComponent<Projectile>();
+    boltProjectile.m_damage.m_lightning = 40f;
+    boltProjectile.m_hitEffects = new EffectList
+    {
+      m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = new GameObject("vfx_lightning_hit") } }
+    };
+    scene.m_prefabs.AddRange(new[] { FrostPrefab, FirePrefab, bolt });
     var bow = new GameObject("BowFrost").AddComponent<ItemDrop>();
     bow.m_itemData = FrostWeapon;
     FrostWeapon.m_shared.m_damages.m_frost = 30f;
@@ -57,6 +64,8 @@ public static class World
 
   // a spot of this test's own: 500 m east of the last one, at the given z (biome)
   public static Vector3 Spot(float z = 0f) => new(lastX += 500f, 30f, z);
+
+  public static Vector3 Off(this Vector3 p, float x, float z) => new(p.x + x, p.y, p.z + z);
 
   public static Character Creature(Vector3 at, float health = 100f, bool wet = false, string name = "Boar")
   {
