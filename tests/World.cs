@@ -18,7 +18,7 @@ public static class World
   public static readonly StringWriter Log = new();
   public static readonly GameObject Manager = new("BepInEx_Manager");
   public static readonly Plugin Bridge;
-  public static readonly Player Player;
+  public static readonly Player LocalPlayer;
   public static readonly GameObject FrostPrefab, FirePrefab;
   public static readonly ItemDrop.ItemData FrostWeapon = new();
   private static float lastX;
@@ -51,7 +51,7 @@ public static class World
     bow.m_itemData = FrostWeapon;
     FrostWeapon.m_shared.m_damages.m_frost = 30f;
     new ObjectDB().m_items.Add(bow.gameObject);
-    Player = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+    LocalPlayer = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
     Frame();
   }
 
@@ -80,7 +80,7 @@ public static class World
   public static HitData Hit(HitData.DamageTypes damage, Character attacker = null)
   {
     var hit = new HitData { m_damage = damage };
-    hit.SetAttacker(attacker ?? Player);
+    hit.SetAttacker(attacker ?? LocalPlayer);
     return hit;
   }
 
