@@ -14,12 +14,10 @@ namespace BepInEx
   {
     public string GUID { get; }
     public string Name { get; }
-    public string Version { get; }
     public BepInPlugin(string GUID, string Name, string Version)
     {
       this.GUID = GUID;
       this.Name = Name;
-      this.Version = Version;
     }
   }
 
@@ -28,13 +26,8 @@ namespace BepInEx
   {
     [Flags]
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-    {
-      this.DependencyGUID = DependencyGUID;
-      this.Flags = Flags;
-    }
+    // the host adds the plugins in their order
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
   }
 
   public static class Paths

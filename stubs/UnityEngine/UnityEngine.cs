@@ -20,7 +20,7 @@ public class GameObject : Object
   public GameObject(string name = "GameObject")
   {
     this.name = name;
-    transform = new Transform { gameObject = this, name = name };
+    transform = new Transform { gameObject = this };
   }
 
   // creates the component and runs its Awake, as Unity does
@@ -81,8 +81,7 @@ public class Transform : Component
   public Vector3 forward = new(0f, 0f, 1f);
 }
 
-public class Behaviour : Component { }
-public class MonoBehaviour : Behaviour { }
+public class MonoBehaviour : Component { }
 public class Collider : Component { }
 
 public static class Time
@@ -123,13 +122,12 @@ public struct Color
 
 public class Texture2D : Object
 {
-  public readonly int width, height;
+  private readonly int width;
   private readonly Color[] pixels;
 
   public Texture2D(int width, int height)
   {
     this.width = width;
-    this.height = height;
     pixels = new Color[width * height];
   }
 

@@ -27,7 +27,7 @@ public class ZoneSystem
   public float GetGroundHeight(Vector3 p) => m_groundHeight;
 }
 
-public enum LiquidType { Water, Tar }
+public enum LiquidType { Water }
 
 public static class Floating
 {
@@ -114,14 +114,13 @@ public class Heightmap : MonoBehaviour
 // the terrain edits of one heightmap; Save counts what the game would send to the network
 public class TerrainComp : MonoBehaviour
 {
-  public int m_width, m_pitch, m_saves;
+  public int m_pitch, m_saves;
   public Color[] m_paintMask;
   public bool[] m_modifiedPaint;
   public bool m_initialized;
 
   public void Init(int width)
   {
-    m_width = width;
     m_pitch = width + 1;
     m_paintMask = new Color[m_pitch * m_pitch];
     m_modifiedPaint = new bool[m_pitch * m_pitch];
