@@ -21,6 +21,10 @@ public class WorldTests
     return shot;
   }
 
+  // a 50-frost shot (the player's unless an owner is given) hitting the point
+  private static void FrostShot(Vector3 at, Character owner = null, bool water = false) =>
+    Shot(new() { m_frost = 50f }, owner, at: at).OnHit(null, at, water);
+
   // a heightmap centred on the spot, lava (1) everywhere
   private static Heightmap Lava(Vector3 at)
   {
@@ -66,7 +70,7 @@ public class WorldTests
   {
     var p = Spot(-7000f);
     var hm = Lava(p);
-    Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, false);
+    FrostShot(p);
     Assert.Equal(0f, hm.GetVegetationMask(p));
     Assert.Equal(1, hm.GetAndCreateTerrainCompiler().m_saves);
     Assert.Equal(1, Logged($"Lava cooling at {p:F1} r 3.0: 1 heightmaps, 1 changed; lava value there now:  " +
@@ -80,11 +84,11 @@ public class WorldTests
     var hm = Lava(p);
     var next = Lava(p.Off(64f, 0f));
     hm.m_paintMask.SetPixel(34, 34, new Color(0f, 0f, 0f, 0.2f));
-    Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, false);
+    FrostShot(p);
     // radius 3: the outer fifth keeps up to 0.55
     Assert.Equal(new[] { 0f, 0.2f, 0.55f, 1f }, new[] { p.Off(2f, 1f), p.Off(2f, 2f), p.Off(3f, 0f), p.Off(3f, 1f) }
       .Select(v => MathF.Round(hm.GetVegetationMask(v), 3)));
-    Shot(new() { m_frost = 50f }, at: p).OnHit(null, p.Off(32f, 0f), false);
+    FrostShot(p.Off(32f, 0f));
     Assert.Equal(0f, hm.GetVegetationMask(p.Off(31f, 0f)));
     Assert.Equal(0f, next.GetVegetationMask(p.Off(33f, 0f)));
     Assert.Equal(1, Logged($"Lava cooling at {p.Off(32f, 0f):F1} r 3.0: 2 heightmaps, 2 changed"));
@@ -95,15 +99,15 @@ public class WorldTests
   {
     var p = Spot(-7000f);
     var hm = Lava(p);
-    Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, true);
+    FrostShot(p, water: true);
     With("Frost", "LavaOnlyPlayerProjectiles", true, () =>
-      Shot(new() { m_frost = 50f }, Creature(Spot()), at: p).OnHit(null, p, false));
+      FrostShot(p, Creature(Spot())));
     Assert.Equal(1f, hm.GetVegetationMask(p));
     With("Frost", "LavaMaskThreshold", 0f, () =>
     {
-      for (int i = 0; i < 2; i++) Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, false);
+      for (int i = 0; i < 2; i++) FrostShot(p);
       Frame(1.1f);
-      Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, false);
+      FrostShot(p);
     });
     Assert.Equal(2, Logged($"Lava cooling at {p:F1}"));
   }
@@ -114,7 +118,7 @@ public class WorldTests
     var p = Spot(-7000f);
     Lava(p).m_paintMask.SetPixel(32, 32, new Color(0f, 0f, 0f, 0.1f));
     Frame(2.1f);
-    Shot(new() { m_frost = 50f }, at: p).OnHit(null, p, false);
+    FrostShot(p);
     Assert.Equal(1, Logged($"hit bow_projectile at {p:F1}: not lava there (biome AshLands, lava mask 0.10)"));
   }
 
