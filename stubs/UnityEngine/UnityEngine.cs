@@ -9,7 +9,7 @@ namespace UnityEngine;
 
 public class Object
 {
-  public string name;
+  public virtual string name { get; set; }
 }
 
 public class GameObject : Object
@@ -62,6 +62,8 @@ public class Component : Object
 {
   public GameObject gameObject;
   public Transform transform => gameObject.transform;
+  // a component's name is its GameObject's, as in Unity
+  public override string name { get => gameObject.name; set => gameObject.name = value; }
 
   public Component GetComponent(Type type) => gameObject.GetComponent(type);
   public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
