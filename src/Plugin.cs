@@ -185,7 +185,8 @@ public class Plugin : BaseUnityPlugin
   private static System.Reflection.MethodInfo mEndFreeze;
   private static int shatterErrors;
   /// <summary>
-  /// One pending slot shared by the first and last prefix of a single damage call.
+  /// One pending slot shared by the first and last prefix of a single damage call; the arc hits
+  /// that DamagePre lands between them leave it as they found it.
   /// </summary>
   private static HitData pendingHit;
   private static float pendingRelease, pendingBonus;
@@ -698,8 +699,11 @@ public class Plugin : BaseUnityPlugin
         arc.m_skillRaiseAmount = ChainMark;     // marked: no chain reaction from an arc hit either
         if (attacker != null) arc.SetAttacker(attacker);
         // Damage goes back through the patched damage path. ChainMark stops the wet shock from
-        // running again there.
+        // running again there; the shatter prefixes run for the arc too, so this hit's pending
+        // parts are put back after it.
+        var pending = (pendingHit, pendingRelease, pendingBonus, pendingEnd);
         c.Damage(arc);
+        (pendingHit, pendingRelease, pendingBonus, pendingEnd) = pending;
         if (arcFx != null && inst.cfgShockFx.Value)
           arcFx.Create(c.GetCenterPoint(), Quaternion.identity, null, 1f, -1);
       }

@@ -67,6 +67,20 @@ public class DamageTests
   }
 
   [Fact]
+  public void ArcsLandedInsideTheBreakingHitLeaveItsReleaseInPlace()
+  {
+    var p = Spot();
+    var c = Creature(p, wet: true);
+    var near = Creature(p.Off(2f, 0f), wet: true);
+    FrostFreeze.Freeze(c, 30f);
+    Assert.Equal(0f, Lost(c, Hit(new() { m_slash = 20f })));
+    // 40 released and the 8 bonus, with 10 lightning and its 5 wet-shock bonus
+    Assert.Equal(63f, Lost(c, Hit(new() { m_lightning = 10f, m_slash = 20f })), 3);
+    Assert.False(Frozen(c));
+    Assert.Equal(95f, near.GetHealth(), 3);
+  }
+
+  [Fact]
   public void FireThawCarriesTheReleaseAndANewFreezeStartsANewSoak()
   {
     var c = Creature(Spot());
