@@ -191,6 +191,8 @@ public class Plugin : BaseUnityPlugin
   private static HitData pendingHit;
   private static float pendingRelease, pendingBonus;
   private static bool pendingEnd;
+  // whether the hit being landed is the local player's own, read by the dry freeze's stat scaling
+  private static bool frostByLocal;
   private float nextIceCheck;
   private static Type tShard;
   private static HashSet<string> fireSet;
@@ -743,6 +745,8 @@ public class Plugin : BaseUnityPlugin
     // Cleared on every hit, so a hit whose shatter was set up but never reached ShatterAdd can't
     // pass its release to a later one.
     pendingHit = null;
+    // Also noted on every hit: the game's frost call that follows carries no attacker.
+    frostByLocal = hit != null && LocalAttacker(hit);
     try
     {
       if (inst == null || !inst.cfgShatter.Value || hit == null || __instance == null || __instance.IsDead()) return;
@@ -970,7 +974,7 @@ public class Plugin : BaseUnityPlugin
           if (!LavaHere(tip))
           {
             // Noted only on the last step, after the whole line missed.
-            if (d <= 0.6f && WorldGenerator.IsAshlands(t.position.x, t.position.z))
+            if (d - 0.5f < 0.5f && WorldGenerator.IsAshlands(t.position.x, t.position.z))
               LavaNote($"frost swing: no lava within {range:0.0} m in front" + LavaWhy(t.position + t.forward * range));
             continue;
           }
@@ -1085,7 +1089,8 @@ public class Plugin : BaseUnityPlugin
     // Not a sliding window: a gap between frost hits longer than the window starts the sum over.
     if (now - ch.last > inst.cfgDryWindow.Value) ch.sum = 0f;   // the pile-up starts over
     ch.last = now;
-    float pov = povPresent && inst.cfgDryPov.Value
+    // The stats read are the local player's, so only the local player's frost is scaled.
+    float pov = povPresent && inst.cfgDryPov.Value && frostByLocal
       ? Mathf.Max(0.1f, 1f + Pov.Stat("AilmentBuildPct") + Pov.Stat("AilmentBuildPct", "Frost"))
       : 1f;
     // Example: ailment stats of 0.3 + 0.1 give ×1.4, so 36 frost counts as about 50.
