@@ -191,8 +191,8 @@ public class Plugin : BaseUnityPlugin
   private static HitData pendingHit;
   private static float pendingRelease, pendingBonus;
   private static bool pendingEnd;
-  // whether the hit being landed is the local player's own, read by the dry freeze's stat scaling
-  private static bool frostByLocal;
+  // the hit being landed, whose attacker the dry freeze's stat scaling checks
+  private static HitData landing;
   private float nextIceCheck;
   private static Type tShard;
   private static HashSet<string> fireSet;
@@ -746,7 +746,7 @@ public class Plugin : BaseUnityPlugin
     // pass its release to a later one.
     pendingHit = null;
     // Also noted on every hit: the game's frost call that follows carries no attacker.
-    frostByLocal = hit != null && LocalAttacker(hit);
+    landing = hit;
     try
     {
       if (inst == null || !inst.cfgShatter.Value || hit == null || __instance == null || __instance.IsDead()) return;
@@ -1090,7 +1090,7 @@ public class Plugin : BaseUnityPlugin
     if (now - ch.last > inst.cfgDryWindow.Value) ch.sum = 0f;   // the pile-up starts over
     ch.last = now;
     // The stats read are the local player's, so only the local player's frost is scaled.
-    float pov = povPresent && inst.cfgDryPov.Value && frostByLocal
+    float pov = povPresent && inst.cfgDryPov.Value && landing != null && LocalAttacker(landing)
       ? Mathf.Max(0.1f, 1f + Pov.Stat("AilmentBuildPct") + Pov.Stat("AilmentBuildPct", "Frost"))
       : 1f;
     // Example: ailment stats of 0.3 + 0.1 give ×1.4, so 36 frost counts as about 50.
