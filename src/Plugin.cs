@@ -15,7 +15,7 @@ namespace ElementalBridge;
 public class Plugin : BaseUnityPlugin
 {
   private static Plugin inst;
-  private Harmony h;
+  private Harmony harmony;
   private static bool povPresent;
   /// <summary>
   /// The patch methods below are private static and are looked up with these flags.
@@ -37,13 +37,13 @@ public class Plugin : BaseUnityPlugin
   /// </summary>
   private const float IceMark = 0.000733f;
   /// <summary>
-  /// since is the freeze start from the ZDO, and it tells one freeze from the next. acc is the
+  /// since is the freeze start from the ZDO, and it tells one freeze from the next. soaked is the
   /// damage soaked so far.
   /// </summary>
-  private class Ice { public long since; public float acc; public ZDOID attacker; public Character c; }
+  private class Ice { public long since; public float soaked; public ZDOID attacker; public Character c; }
   private class Scorch { public float value; public float until; }
   private static readonly Dictionary<Character, float> shockedAt = new();
-  private static readonly List<Character> tmp = new();
+  private static readonly List<Character> arcTargets = new();
   private static readonly int ZFrozenUntil = "ee_frozenUntil".GetStableHashCode();
   private static readonly int ZFrozenSince = "ee_frozenSince".GetStableHashCode();
   private static readonly System.Reflection.FieldInfo fNView = AccessTools.Field(typeof(Character), "m_nview");
@@ -97,7 +97,7 @@ public class Plugin : BaseUnityPlugin
   // Path of Valheiman, by reflection: the player's stats and its corrosion
   private static class Pov
   {
-    private static System.Reflection.MethodInfo mCurrent, mGet2, mOf, mSlotted, mOn, mBreak,
+    private static System.Reflection.MethodInfo mCurrent, mGet, mOf, mSlotted, mOn, mBreak,
       mDuration;
     private static System.Reflection.FieldInfo fStats;
     private static Type tStat, tSubject;
@@ -118,7 +118,7 @@ public class Plugin : BaseUnityPlugin
             tStat == null || tSubject == null) return false;
         mCurrent = AccessTools.PropertyGetter(tProgress, "Current");
         fStats = AccessTools.Field(tProgress, "Stats");
-        mGet2 = AccessTools.Method(tStats, "Get", new[] { tStat, tSubjects });
+        mGet = AccessTools.Method(tStats, "Get", new[] { tStat, tSubjects });
         mOf = AccessTools.Method(tSubjects, "Of", new[] { tSubject.MakeArrayType() });
         mSlotted = AccessTools.Method(tSubjects, "Slotted");
         mOn = AccessTools.Method(tCorrosion, "On", new[] { typeof(Character) });
@@ -126,7 +126,7 @@ public class Plugin : BaseUnityPlugin
         mDuration = AccessTools.Method(tCorrosion, "Duration", new[] { tStats });
         var noneField = AccessTools.Field(tSubjects, "None");
         noneSubjects = noneField != null ? noneField.GetValue(null) : null;
-        return mCurrent != null && fStats != null && mGet2 != null && mOf != null &&
+        return mCurrent != null && fStats != null && mGet != null && mOf != null &&
                mSlotted != null && mOn != null && mBreak != null && mDuration != null && noneSubjects != null;
       }
       catch { return false; }
@@ -155,7 +155,7 @@ public class Plugin : BaseUnityPlugin
           one.SetValue(Enum.Parse(tSubject, subject), 0);
           subj = mSlotted.Invoke(mOf.Invoke(null, new object[] { one }), null);
         }
-        return (float)mGet2.Invoke(stats, new[] { s, subj });
+        return (float)mGet.Invoke(stats, new[] { s, subj });
       }
       catch { return 0f; }
     }
@@ -527,30 +527,30 @@ public class Plugin : BaseUnityPlugin
     cfgShockPov = Config.Bind("Electro", "PathOfValheimanScaling", true,
       "Path of Valheiman's wet effect stat raises the extra damage.");
 
-    h = new Harmony("elementalbridge");
-    h.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
+    harmony = new Harmony("elementalbridge");
+    harmony.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
       prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(DamagePre), NpS)));
-    h.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
+    harmony.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
       prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(ShatterSee), NpS)) { priority = Priority.First });
-    h.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
+    harmony.Patch(AccessTools.Method(typeof(Character), "RPC_Damage"),
       prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(ShatterAdd), NpS)) { priority = Priority.Last });
-    h.Patch(AccessTools.Method(typeof(Character), "Damage"),
+    harmony.Patch(AccessTools.Method(typeof(Character), "Damage"),
       prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(ScorchPre), NpS)) { priority = Priority.HigherThanNormal });
-    h.Patch(AccessTools.Method(typeof(Projectile), "OnHit"),
+    harmony.Patch(AccessTools.Method(typeof(Projectile), "OnHit"),
       prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(OnHitPre), NpS)) { priority = Priority.First },
       postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(OnHitPost), NpS)));
-    h.Patch(AccessTools.Method(typeof(Projectile), "Setup"),
+    harmony.Patch(AccessTools.Method(typeof(Projectile), "Setup"),
       postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(SetupPost), NpS)));
-    h.Patch(AccessTools.Method(typeof(Attack), "DoMeleeAttack"),
+    harmony.Patch(AccessTools.Method(typeof(Attack), "DoMeleeAttack"),
       postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(MeleePost), NpS)));
-    h.Patch(AccessTools.Method(typeof(Character), "AddFrostDamage"),
+    harmony.Patch(AccessTools.Method(typeof(Character), "AddFrostDamage"),
       postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(FrostWhy), NpS)) { priority = Priority.Last });
 
     // a player's fire throws embers outside the Ashlands too
     var pCinder = AccessTools.Method(typeof(CinderSpawner), "CanSpawnCinder",
       new[] { typeof(Transform), typeof(Heightmap.Biome).MakeByRefType() });
     if (pCinder != null)
-      h.Patch(pCinder,
+      harmony.Patch(pCinder,
       postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(CinderPost), NpS)));
     else Logger.LogWarning("CinderSpawner.CanSpawnCinder not found: player fire stays as the game has it.");
 
@@ -561,7 +561,7 @@ public class Plugin : BaseUnityPlugin
     {
       var mCanFreeze = AccessTools.Method(tFrostFreeze, "CanFreeze", new[] { typeof(Character) });
       if (mCanFreeze != null)
-        h.Patch(mCanFreeze,
+        harmony.Patch(mCanFreeze,
         postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(CanFreezePost), NpS)));
       mEEIsWet = AccessTools.Method(tFrostFreeze, "IsWet", new[] { typeof(Character) });
       Plugin.mCanFreeze = mCanFreeze;
@@ -580,12 +580,12 @@ public class Plugin : BaseUnityPlugin
     {
       var mSetEnd = AccessTools.Method(tIceSheet, "SetEnd", new[] { typeof(float) });
       if (mSetEnd != null)
-        h.Patch(mSetEnd,
+        harmony.Patch(mSetEnd,
           prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(IceLifePre), NpS)));
     }
-    var tIceShard = AccessTools.TypeByName("ElementalEffects.FrostIce");
-    if (tIceShard != null)
-      mFreezeAt = AccessTools.Method(tIceShard, "FreezeAt", new[] { typeof(Vector3) });
+    var tFrostIce = AccessTools.TypeByName("ElementalEffects.FrostIce");
+    if (tFrostIce != null)
+      mFreezeAt = AccessTools.Method(tFrostIce, "FreezeAt", new[] { typeof(Vector3) });
     tShard = AccessTools.TypeByName("ElementalEffects.FrostShard");
     // the projectile names Elemental Effects refuels fires with
     var fFireSet = AccessTools.Field(AccessTools.TypeByName("ElementalEffects.FireFuel"), "_projectiles");
@@ -634,7 +634,7 @@ public class Plugin : BaseUnityPlugin
       if (inst == null || !inst.cfgShock.Value || hit == null || __instance == null || __instance.IsDead()) return;
       float source = hit.m_damage.m_lightning;
       if (source <= 0f) return;
-      // The arc hits below carry ChainMark. Returning here, before tmp is cleared, also keeps a
+      // The arc hits below carry ChainMark. Returning here, before arcTargets is cleared, also keeps a
       // nested call from emptying the shared list while the arc loop is still reading it.
       if (Mathf.Abs(hit.m_skillRaiseAmount - ChainMark) < 1e-7f) return;   // its own arc hits: no chain reaction
       if (!IsWet(__instance)) return;
@@ -666,7 +666,7 @@ public class Plugin : BaseUnityPlugin
       // arcs to other wet creatures near this one (both in water: the wider radius)
       bool wasInWater = InWaterish(__instance);
       Vector3 center = __instance.GetCenterPoint();
-      tmp.Clear();
+      arcTargets.Clear();
       if (inst.cfgShockChain.Value > 0f && inst.cfgShockTargets.Value > 0)
         foreach (var c in Character.GetAllCharacters())
         {
@@ -676,17 +676,17 @@ public class Plugin : BaseUnityPlugin
           if (attacker != null && !BaseAI.IsEnemy(attacker, c) && !inst.cfgShockPlayers.Value) continue;
           float reach = wasInWater && InWaterish(c) ? inst.cfgShockWaterRadius.Value : inst.cfgShockRadius.Value;
           if ((c.GetCenterPoint() - center).sqrMagnitude > reach * reach) continue;
-          tmp.Add(c);
+          arcTargets.Add(c);
         }
       // Nearest first, so the ArcTargets cap keeps the closest creatures.
-      tmp.Sort((a, b) => (a.GetCenterPoint() - center).sqrMagnitude
+      arcTargets.Sort((a, b) => (a.GetCenterPoint() - center).sqrMagnitude
         .CompareTo((b.GetCenterPoint() - center).sqrMagnitude));
 
       // A negative ArcTargets counts as zero.
-      int n = Mathf.Min(tmp.Count, Mathf.Max(0, inst.cfgShockTargets.Value));
+      int n = Mathf.Min(arcTargets.Count, Mathf.Max(0, inst.cfgShockTargets.Value));
       for (int i = 0; i < n; i++)
       {
-        Character c = tmp[i];
+        Character c = arcTargets[i];
         var arc = new HitData();
         // Based on the lightning captured before the bonus was added. Example: 40 × 0.5 = 20 per
         // arc, whatever the bonus type.
@@ -765,10 +765,10 @@ public class Plugin : BaseUnityPlugin
       if (hit.m_damage.m_fire > 0f)
       {
         // the ice melts: the soaked damage comes back with this hit, the share with or without it
-        if (inst.cfgIceFireRelease.Value && data.acc > 0f)
+        if (inst.cfgIceFireRelease.Value && data.soaked > 0f)
         {
           pendingHit = hit;
-          pendingRelease = data.acc * inst.cfgIceReleaseMult.Value;
+          pendingRelease = data.soaked * inst.cfgIceReleaseMult.Value;
           pendingEnd = false;
           pendingBonus = inst.cfgIceFireBonus.Value ? ShatterBonus(__instance, LocalAttacker(hit)) : 0f;
         }
@@ -778,16 +778,16 @@ public class Plugin : BaseUnityPlugin
       float phys = SumPhys(hit, inst.cfgIceSoaks.Value);
       // A hit with none of the soaked types leaves the record, including its attacker, unchanged.
       if (phys <= 0f) return;
-      data.acc += TakePhys(hit, inst.cfgIceSoaks.Value);
+      data.soaked += TakePhys(hit, inst.cfgIceSoaks.Value);
       data.c = __instance;
       if (!hit.m_attacker.IsNone()) data.attacker = hit.m_attacker;
       // Ice health, e.g. 1000 max health × 0.3 = 300 soaked damage to break it. IceHealthMin keeps
       // tiny creatures' ice above zero.
       float limit = Mathf.Max(inst.cfgIceHealthMin.Value, __instance.GetMaxHealth() * inst.cfgIceHealthPct.Value);
       // Below the limit the hit still lands, just without the soaked physical parts.
-      if (data.acc < limit) return;
+      if (data.soaked < limit) return;
       pendingHit = hit;
-      pendingRelease = data.acc * inst.cfgIceReleaseMult.Value;
+      pendingRelease = data.soaked * inst.cfgIceReleaseMult.Value;
       pendingBonus = ShatterBonus(__instance, LocalAttacker(hit));
       pendingEnd = true;
       ice.Remove(id);
@@ -829,9 +829,9 @@ public class Plugin : BaseUnityPlugin
       (gone ??= new List<ZDOID>()).Add(kv.Key);
       // zdo is null when this client doesn't own the creature. The record is still dropped, but
       // nothing is released here.
-      if (!cfgIceMeltRelease.Value || kv.Value.acc <= 0f || zdo == null) continue;
+      if (!cfgIceMeltRelease.Value || kv.Value.soaked <= 0f || zdo == null) continue;
       var hit = new HitData();
-      AddDamage(hit, cfgIceReleaseType.Value, kv.Value.acc * cfgIceReleaseMult.Value);
+      AddDamage(hit, cfgIceReleaseType.Value, kv.Value.soaked * cfgIceReleaseMult.Value);
       if (cfgIceMeltBonus.Value) AddDamage(hit, cfgShatterType.Value, ShatterBonus(c, false));
       hit.m_point = c.GetCenterPoint();
       hit.m_dir = Vector3.down;
@@ -881,16 +881,16 @@ public class Plugin : BaseUnityPlugin
       }
       if (pov)
       {
-        float now0 = Pov.CorrosionOn(__instance);
+        float corrosion = Pov.CorrosionOn(__instance);
         float cap = Mathf.Clamp01(inst.cfgScorchPovMax.Value);
         // At or above the cap, the current value is passed back unchanged, so fire never raises
         // corrosion past the cap.
-        if (now0 >= cap) { Pov.CorrosionBreak(__instance, now0); return; }
-        float steep = inst.cfgScorchPovScale.Value && attacker == Player.m_localPlayer
+        if (corrosion >= cap) { Pov.CorrosionBreak(__instance, corrosion); return; }
+        float build = inst.cfgScorchPovScale.Value && attacker == Player.m_localPlayer
           ? Mathf.Max(0.1f, 1f + Pov.Stat("AilmentBuildPct") + Pov.Stat("AilmentBuildPct", "Corrosion"))
           : 1f;
         // Example: 0.2 on the creature + 0.1 × 1.5 = 0.35, kept at or below the 0.5 cap.
-        Pov.CorrosionBreak(__instance, Mathf.Min(cap, now0 + inst.cfgScorchPov.Value * steep));
+        Pov.CorrosionBreak(__instance, Mathf.Min(cap, corrosion + inst.cfgScorchPov.Value * build));
       }
       else
       {
@@ -1153,18 +1153,18 @@ public class Plugin : BaseUnityPlugin
       if (zdo.GetLong(ZFrozenUntil, 0) > now) { chill.Remove(__instance.GetZDOID()); return; }
       if (DryFreeze(__instance, damage)) return;   // frozen now by the pile-up: nothing to explain
       // only explained when wet or raining, where Elemental Effects would freeze
-      var sEffect = __instance.GetSEMan();
-      bool wet = sEffect != null && sEffect.HaveStatusEffect(SEMan.s_statusEffectWet);
+      var se = __instance.GetSEMan();
+      bool wet = se != null && se.HaveStatusEffect(SEMan.s_statusEffectWet);
       if (!wet && !EnvMan.IsWet()) return;
       string reason;
       if (__instance.IsBoss()) reason = "boss (Elemental Effects' FreezeBosses)";
       else if (zdo.GetLong(ZImmune, 0) > now) reason = "immune for a while after the last thaw (Elemental Effects' ImmunitySeconds)";
       else
       {
-        var fFreeze = __instance.GetDamageModifiers().m_frost;
-        if (fFreeze is HitData.DamageModifier.Resistant or HitData.DamageModifier.VeryResistant
+        var fMod = __instance.GetDamageModifiers().m_frost;
+        if (fMod is HitData.DamageModifier.Resistant or HitData.DamageModifier.VeryResistant
             or HitData.DamageModifier.SlightlyResistant or HitData.DamageModifier.Immune)
-          reason = $"frost {fFreeze}";
+          reason = $"frost {fMod}";
         else if (!wet && mEEIsWet != null && !(bool)mEEIsWet.Invoke(null, new object[] { __instance }))
           reason = "rain doesn't reach it (something above it within 60 m: tree, roof, rock)";
         else
@@ -1276,11 +1276,11 @@ public class Plugin : BaseUnityPlugin
       if (!nv.IsOwner()) { nv.ClaimOwnership(); coolNote += ", took ownership"; }
       if (!(bool)fTcInit.GetValue(comp)) { coolNote += ", modifier not initialized yet"; continue; }
       int pitch = (int)fTcPitch.GetValue(comp);
-      var paintField = fTcPaint.GetValue(comp) as Color[];
-      var modField = fTcMod.GetValue(comp) as bool[];
+      var paint = fTcPaint.GetValue(comp) as Color[];
+      var modified = fTcMod.GetValue(comp) as bool[];
       var orig = fHmPaint.GetValue(hm) as Texture2D;
-      if (paintField == null || modField == null || orig == null)
-      { coolNote += $", no paint data ({paintField == null}/{modField == null}/{orig == null})"; continue; }
+      if (paint == null || modified == null || orig == null)
+      { coolNote += $", no paint data ({paint == null}/{modified == null}/{orig == null})"; continue; }
       int width = hm.m_width;
       float scale = hm.m_scale;
       // Vertex half is at the heightmap's position. Example: width 64 gives 32.
@@ -1299,16 +1299,16 @@ public class Plugin : BaseUnityPlugin
           float dist = Mathf.Sqrt((wx - p.x) * (wx - p.x) + (wz - p.z) * (wz - p.z));
           if (dist > r) continue;
           int index = z * pitch + x;          // paint mask cell
-          if (index < 0 || index >= paintField.Length) continue;
+          if (index < 0 || index >= paint.Length) continue;
           // A cell not yet edited is read from the heightmap's own paint texture.
-          Color c = modField[index] ? paintField[index] : orig.GetPixel(x, z);
+          Color c = modified[index] ? paint[index] : orig.GetPixel(x, z);
           // a soft edge in the outer fifth of the radius
           float minA = dist > r * 0.8f ? Mathf.Lerp(0f, 0.55f, (dist - r * 0.8f) / (r * 0.2f)) : 0f;
           // Only lowers the lava value and never raises it.
           if (c.a <= minA) continue;
           c.a = minA;
-          paintField[index] = c;
-          modField[index] = true;
+          paint[index] = c;
+          modified[index] = true;
           any = true;
         }
       if (!any) { coolNote = coolNote + ", nothing above the threshold in " + hm.name; continue; }
