@@ -46,13 +46,13 @@ public class Plugin : BaseUnityPlugin
   private static readonly List<Character> arcTargets = new();
   private static readonly int ZFrozenUntil = "ee_frozenUntil".GetStableHashCode();
   private static readonly int ZFrozenSince = "ee_frozenSince".GetStableHashCode();
-  private static readonly System.Reflection.FieldInfo fNView = AccessTools.Field(typeof(Character), "m_nview");
+  private static readonly FieldInfo fNView = AccessTools.Field(typeof(Character), "m_nview");
   private static readonly Dictionary<ZDOID, Ice> ice = new();
   private static readonly Dictionary<ZDOID, Scorch> scorched = new();
   private static readonly Dictionary<ZDOID, float> scorchedAt = new();
-  private static readonly System.Reflection.FieldInfo fAttackChar = AccessTools.Field(typeof(Attack), "m_character");
-  private static readonly System.Reflection.FieldInfo fAttackWeapon = AccessTools.Field(typeof(Attack), "m_weapon");
-  private static readonly System.Reflection.FieldInfo fProjOwner = AccessTools.Field(typeof(Projectile), "m_owner");
+  private static readonly FieldInfo fAttackChar = AccessTools.Field(typeof(Attack), "m_character");
+  private static readonly FieldInfo fAttackWeapon = AccessTools.Field(typeof(Attack), "m_weapon");
+  private static readonly FieldInfo fProjOwner = AccessTools.Field(typeof(Projectile), "m_owner");
   private static readonly List<KeyValuePair<Vector3, float>> blaze = new();
   private static readonly int ZImmune = "ee_freezeImmune".GetStableHashCode();
   private static readonly HashSet<string> whyLogged = new();
@@ -97,9 +97,9 @@ public class Plugin : BaseUnityPlugin
   // Path of Valheiman, by reflection: the player's stats and its corrosion
   private static class Pov
   {
-    private static System.Reflection.MethodInfo mCurrent, mGet, mOf, mSlotted, mOn, mBreak,
+    private static MethodInfo mCurrent, mGet, mOf, mSlotted, mOn, mBreak,
       mDuration;
-    private static System.Reflection.FieldInfo fStats;
+    private static FieldInfo fStats;
     private static Type tStat, tSubject;
     private static object noneSubjects;
 
@@ -175,14 +175,14 @@ public class Plugin : BaseUnityPlugin
   }
 
   // terrain paint access for cooling lava
-  private static readonly System.Reflection.FieldInfo fTcPitch = AccessTools.Field(typeof(TerrainComp), "m_pitch");
-  private static readonly System.Reflection.FieldInfo fTcPaint = AccessTools.Field(typeof(TerrainComp), "m_paintMask");
-  private static readonly System.Reflection.FieldInfo fTcMod = AccessTools.Field(typeof(TerrainComp), "m_modifiedPaint");
-  private static readonly System.Reflection.FieldInfo fTcInit = AccessTools.Field(typeof(TerrainComp), "m_initialized");
-  private static readonly System.Reflection.MethodInfo mTcSave = AccessTools.Method(typeof(TerrainComp), "Save", new[] { typeof(bool) });
-  private static readonly System.Reflection.FieldInfo fHmPaint = AccessTools.Field(typeof(Heightmap), "m_paintMask");
+  private static readonly FieldInfo fTcPitch = AccessTools.Field(typeof(TerrainComp), "m_pitch");
+  private static readonly FieldInfo fTcPaint = AccessTools.Field(typeof(TerrainComp), "m_paintMask");
+  private static readonly FieldInfo fTcMod = AccessTools.Field(typeof(TerrainComp), "m_modifiedPaint");
+  private static readonly FieldInfo fTcInit = AccessTools.Field(typeof(TerrainComp), "m_initialized");
+  private static readonly MethodInfo mTcSave = AccessTools.Method(typeof(TerrainComp), "Save", new[] { typeof(bool) });
+  private static readonly FieldInfo fHmPaint = AccessTools.Field(typeof(Heightmap), "m_paintMask");
   private static readonly List<Heightmap> hms = new();
-  private static System.Reflection.MethodInfo mEndFreeze;
+  private static MethodInfo mEndFreeze;
   private static int shatterErrors;
   /// <summary>
   /// One pending slot shared by the first and last prefix of a single damage call; the arc hits
@@ -196,15 +196,15 @@ public class Plugin : BaseUnityPlugin
   private float nextIceCheck;
   private static Type tShard;
   private static HashSet<string> fireSet;
-  private static System.Reflection.MethodInfo mFreezeAt;
-  private static System.Reflection.MethodInfo mEEIsWet;
+  private static MethodInfo mFreezeAt;
+  private static MethodInfo mEEIsWet;
   /// <summary>
   /// Set in OnHitPre and read in OnHitPost of the same hit.
   /// </summary>
   [ThreadStatic] private static string tempFuel;
-  private static System.Reflection.MethodInfo mCanFreeze;
-  private static System.Reflection.MethodInfo mFreeze;
-  private static System.Reflection.FieldInfo eeFreezeSeconds, eeFreezeBossSeconds;
+  private static MethodInfo mCanFreeze;
+  private static MethodInfo mFreeze;
+  private static FieldInfo eeFreezeSeconds, eeFreezeBossSeconds;
 
   // adds damage of one type to a hit; nothing for an empty amount
   private static void AddDamage(HitData hit, DmgType t, float v)
@@ -312,7 +312,7 @@ public class Plugin : BaseUnityPlugin
     int frostHooked = 0, fireHooked = 0;
     Type tFrostShard = AccessTools.TypeByName("ElementalEffects.FrostShard");
     if (cfgFrostAll.Value && tFrostShard != null)
-      foreach (var prefab in frostNames.Values.ToArray())
+      foreach (var prefab in frostNames.Values)
         if (prefab.GetComponent(tFrostShard) == null) { prefab.AddComponent(tFrostShard); frostHooked++; }
     var fFireSet = AccessTools.Field(AccessTools.TypeByName("ElementalEffects.FireFuel"), "_projectiles");
     var set = fFireSet != null ? fFireSet.GetValue(null) as HashSet<string> : null;
@@ -320,9 +320,9 @@ public class Plugin : BaseUnityPlugin
       foreach (var name in fireNames.Keys)
         if (set.Add(name)) fireHooked++;
     Logger.LogInfo($"Elemental Effects {(tFrostShard != null ? "linked" : "not found")}: " +
-      $"+{frostHooked} frost projectiles freeze water ({string.Join(", ", frostNames.Keys.Take(30).ToArray())}" +
+      $"+{frostHooked} frost projectiles freeze water ({string.Join(", ", frostNames.Keys.Take(30))}" +
       $"{(frostNames.Count > 30 ? ", ..." : "")}), " +
-      $"+{fireHooked} fire projectiles refuel fires ({string.Join(", ", fireNames.Keys.Take(30).ToArray())}).");
+      $"+{fireHooked} fire projectiles refuel fires ({string.Join(", ", fireNames.Keys.Take(30))}).");
   }
 
   private void FindArcFx()
@@ -559,13 +559,12 @@ public class Plugin : BaseUnityPlugin
     var tFrostFreeze = AccessTools.TypeByName("ElementalEffects.FrostFreeze");
     if (tFrostFreeze != null)
     {
-      var mCanFreeze = AccessTools.Method(tFrostFreeze, "CanFreeze", new[] { typeof(Character) });
+      mCanFreeze = AccessTools.Method(tFrostFreeze, "CanFreeze", new[] { typeof(Character) });
       if (mCanFreeze != null)
         harmony.Patch(mCanFreeze,
         postfix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(CanFreezePost), NpS)));
       mEEIsWet = AccessTools.Method(tFrostFreeze, "IsWet", new[] { typeof(Character) });
-      Plugin.mCanFreeze = mCanFreeze;
-      Plugin.mFreeze = AccessTools.Method(tFrostFreeze, "Freeze", new[] { typeof(Character), typeof(float) });
+      mFreeze = AccessTools.Method(tFrostFreeze, "Freeze", new[] { typeof(Character), typeof(float) });
     }
     var tMain = AccessTools.TypeByName("ElementalEffects.ElementalEffectsPlugin");
     if (tMain != null)
@@ -1121,7 +1120,7 @@ public class Plugin : BaseUnityPlugin
   }
 
   // ice lasts a set share of its time in the Ashlands and in the Deep North
-  private static void IceLifePre(UnityEngine.Component __instance, ref float seconds)
+  private static void IceLifePre(Component __instance, ref float seconds)
   {
     try
     {
@@ -1201,8 +1200,7 @@ public class Plugin : BaseUnityPlugin
         if (owner == null || !owner.IsPlayer()) return;
       }
       if (ZoneSystem.instance == null) return;
-      bool lava = LavaHere(hitPoint);
-      if (!lava)
+      if (!LavaHere(hitPoint))
       {
         if (WorldGenerator.IsAshlands(hitPoint.x, hitPoint.z))
           LavaNote($"frost shot hit {Utils.GetPrefabName(__instance.gameObject)} at {hitPoint:F1}: not lava there" +
@@ -1311,7 +1309,7 @@ public class Plugin : BaseUnityPlugin
           modified[index] = true;
           any = true;
         }
-      if (!any) { coolNote = coolNote + ", nothing above the threshold in " + hm.name; continue; }
+      if (!any) { coolNote += ", nothing above the threshold in " + hm.name; continue; }
       // Saving the claimed modifier is what networks the edit.
       mTcSave.Invoke(comp, new object[] { true });
       hm.Poke(true, true);
